@@ -85,7 +85,8 @@ namespace Scaly.VisualStudio
                     return Task.FromResult<string?>(home);
                 }
             }
-            return Task.FromResult(Directory.Exists(UserHome()) ? UserHome() : null);
+            string user = UserHome();
+            return Task.FromResult(Directory.Exists(user) ? user : null);
         }
 
         /// <summary>The user profile's .scaly folder.</summary>
