@@ -41,7 +41,7 @@ namespace Scaly.VisualStudio.Language
         public static DocumentTypeConfiguration ScalyDocumentType => new DocumentTypeConfiguration("scaly")
         {
             FileExtensions = new[] { ".scaly" },
-            BaseDocumentType = (DocumentType)"code-languageserver-preview",
+            BaseDocumentType = LanguageServerBaseDocumentType,
         };
 
         public override LanguageServerProviderConfiguration LanguageServerProviderConfiguration => new LanguageServerProviderConfiguration(
