@@ -100,8 +100,7 @@ namespace Scaly.VisualStudio.Workspace
                 guidLaunchDebugEngine = VSConstants.DebugEnginesGuids.NativeOnly_guid,
             };
             // One target, so one slot for the started process's information.
-            VsDebugTargetProcessInfo[] processes = new VsDebugTargetProcessInfo[1];
-            debugger.LaunchDebugTargets4(1, new[] { target }, processes);
+            debugger.LaunchDebugTargets4(1, new[] { target }, new VsDebugTargetProcessInfo[1]);
         }
 
         // A missing key and a null value are both treated as absent.
@@ -192,7 +191,7 @@ namespace Scaly.VisualStudio.Workspace
             SortedDictionary<string, string> all = new(System.StringComparer.OrdinalIgnoreCase);
             foreach (DictionaryEntry entry in System.Environment.GetEnvironmentVariables())
             {
-                all[(string)entry.Key] = (string)entry.Value! ?? "";
+                all[(string)entry.Key] = (string?)entry.Value ?? "";
             }
             foreach (KeyValuePair<string, string> variable in variables)
             {

@@ -62,9 +62,7 @@ namespace Scaly.VisualStudio.Workspace
             {
                 return null;
             }
-            IVsFolderWorkspaceService? service = components.GetService<IVsFolderWorkspaceService>();
-            Microsoft.VisualStudio.Workspace.IWorkspace? workspace = service?.CurrentWorkspace;
-            return workspace?.Location;
+            return components.GetService<IVsFolderWorkspaceService>()?.CurrentWorkspace?.Location;
         }
     }
 }
