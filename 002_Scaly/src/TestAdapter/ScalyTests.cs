@@ -108,7 +108,7 @@ namespace Scaly.TestAdapter
             // arrive when it ends.
             foreach (var test in tests) handle.RecordStart(test);
             var started = DateTimeOffset.Now;
-            var results = new Dictionary<string, (TestOutcome, string)>();
+            var results = new Dictionary<string, (TestOutcome Outcome, string Message)>();
             var diagnostics = new List<string>();
             if (run.Tool == null)
                 diagnostics.Add("scaly not found. Install it with 'irm https://toolchain.example/install.ps1 | iex' in PowerShell.");
@@ -174,8 +174,8 @@ namespace Scaly.TestAdapter
                 var result = new TestResult(test) { Duration = elapsed, StartTime = started, EndTime = DateTimeOffset.Now };
                 if (results.TryGetValue(test.FullyQualifiedName, out var r))
                 {
-                    result.Outcome = r.Item1;
-                    if (r.Item1 != TestOutcome.Passed) result.ErrorMessage = r.Item2.Length > 0 ? r.Item2 : "failed";
+                    result.Outcome = r.Outcome;
+                    if (r.Outcome != TestOutcome.Passed) result.ErrorMessage = r.Message.Length > 0 ? r.Message : "failed";
                 }
                 else
                 {
