@@ -37,7 +37,7 @@ namespace Scaly.VisualStudio.Testing
             if (!(document.DocumentElement is { } root))
             {
                 // The document has no root element, so there is nowhere to add the section.
-                return inputRunSettingDocument;  // no run settings document: leave it as is
+                return inputRunSettingDocument;
             }
             if (root.SelectSingleNode(Name) is { } existing)
             {

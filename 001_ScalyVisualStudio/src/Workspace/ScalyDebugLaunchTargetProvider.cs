@@ -33,7 +33,6 @@ namespace Scaly.VisualStudio.Workspace
         // LaunchDebugTargetAsync, which this interface also offers.
         public void SetupDebugTargetInfo(ref VsDebugTargetInfo vsDebugTargetInfo, DebugLaunchActionContext debugLaunchContext)
         {
-            // Everything happens in LaunchDebugTargetAsync.
         }
 
         public async Task LaunchDebugTargetAsync(IWorkspace workspaceContext, IServiceProvider serviceProvider, VsDebugTargetInfo4 vsDebugTargetInfo, DebugLaunchActionContext debugLaunchContext, CancellationToken cancellationToken)
